@@ -14,7 +14,7 @@ namespace LagWatch
             s.Level = (byte)Mathf.Max(s.PingLv, s.ZdoLv, s.QueueLv, s.TrafficLv, s.FpsLv);
         }
 
-        private static byte High(float v, float warn, float bad) { return v >= bad ? (byte)2 : v >= warn ? (byte)1 : (byte)0; }
+        internal static byte High(float v, float warn, float bad) { return v >= bad ? (byte)2 : v >= warn ? (byte)1 : (byte)0; }
         private static byte Low(float v, float warn, float bad) { return v <= bad ? (byte)2 : v <= warn ? (byte)1 : (byte)0; }
     }
 }

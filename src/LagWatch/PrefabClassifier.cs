@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace LagWatch
 {
+    internal enum PrefabKind { None, Built, Monster, Item, Debris }
+
     // Categorises a prefab by the major Component it carries.
     // A prefab's component set never changes at runtime, so results are cached.
     internal static class PrefabClassifier
