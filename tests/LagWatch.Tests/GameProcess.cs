@@ -31,6 +31,7 @@ namespace LagWatch.Tests
             Dir = Path.Combine(Path.GetTempPath(), "lagwatch-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "captain.LagWatch.cfg"), settings ?? "");
+            File.WriteAllText(Path.Combine(Dir, "adminlist.txt"), "Ann\n");
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             psi.ArgumentList.Add(HostDll);
             foreach (string a in args.Concat(new[] { "-savedir", Dir })) psi.ArgumentList.Add(a);
@@ -52,6 +53,7 @@ namespace LagWatch.Tests
             return port;
         }
 
+        /// <summary>A dedicated server whose admin list holds Ann.</summary>
         internal static GameProcess Server(int port, string settings = "", string world = "Meadows", params string[] extra) =>
             new GameProcess("[Server]\nSampleIntervalSec = 1\nZdoScanIntervalSec = 10\n" + settings,
                 new[] { "-server", "-name", "Test", "-port", port.ToString(), "-world", world }.Concat(extra).ToArray()).Await("Game started");

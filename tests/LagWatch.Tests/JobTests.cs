@@ -44,7 +44,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann");
             string row = ann.OpenPanelAt("Ann");
             Assert.Equal("--", Regex.Match(ann.Screen(row + "/Fps"), row + "/Fps \\S+ (\\S+)").Groups[1].Value);
@@ -105,7 +104,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 3\n");
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann", "-language", "Korean");
             using var cid = GameProcess.Client(port, "Cid");
             server.Send("spawn Wood 5 Cid");
@@ -125,7 +123,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann");
             using var bob = GameProcess.Client(port, "Bob");
             string row = ann.OpenPanelAt("Bob");
@@ -139,7 +136,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 3\n");
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann");
             using var bob = GameProcess.Client(port, "Bob");
             server.Send("spawn Wood 5 Bob");
@@ -161,7 +157,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 2\nOwnedObjectsBad = 4\n");
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann");
             using var bob = GameProcess.Client(port, "Bob");
             ann.OpenPanelAt("Bob");
@@ -178,7 +173,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             server.Send("spawn Greyling 30");
             using var ann = GameProcess.Client(port, "Ann");
             ann.OpenPanelAt("Ann");
@@ -198,7 +192,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             foreach (string spawn in new[] { "Wood 3", "Greyling 2", "Greyling 1 - tamed", "Deer 1", "Eikthyr 1", "wood_wall 1", "piece_chest_wood 1",
                                              "Player_tombstone 1", "Greyling_ragdoll 1", "vfx_HitSparks 2", "bow_projectile 1" })
                 server.Send("spawn " + spawn);
@@ -230,7 +223,6 @@ namespace LagWatch.Tests
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
-            File.WriteAllText(Path.Combine(server.Dir, "adminlist.txt"), "Ann\n");
             using var ann = GameProcess.Client(port, "Ann");
             ann.OpenPanelAt("Ann");
             ann.Send("click MemBtn");
