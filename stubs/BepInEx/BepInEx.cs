@@ -293,7 +293,7 @@ namespace BepInEx.Logging
         {
             var e = new LogEventArgs(data, level, this);
             ILogListener[] listeners;
-            lock (Logger.Listeners) listeners = new List<ILogListener>(Logger.Listeners).ToArray();
+            lock (Logger.Listeners) listeners = new List<ILogListener>(Logger.Listeners).ToArray(); // a listener may leave while logging
             foreach (ILogListener l in listeners) l.LogEvent(this, e);
         }
 

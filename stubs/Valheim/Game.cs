@@ -85,7 +85,7 @@ public class Inventory
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
                                      Vector2i position, bool pickedUp, bool autoStack, bool silent)
     {
-        var item = new ItemDrop.ItemData { m_stack = stack, m_crafterID = crafterID };
+        var item = new ItemDrop.ItemData { m_stack = stack };
         item.m_shared.m_name = name;
         m_inventory.Add(item);
         return item;
@@ -109,7 +109,6 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public int m_stack = 1;
-        public long m_crafterID;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
     }

@@ -253,8 +253,6 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
-
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, pkg.Read<T>());
 
@@ -399,7 +397,6 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => m_worldUID;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public int GetListenPort() => ((IPEndPoint)m_listener.LocalEndpoint).Port;
     public bool LocalPlayerIsAdminOrHost() => IsServer();
 
     /// <summary>adminlist.txt in the save folder: one platform id a line, read at each check.</summary>
