@@ -449,7 +449,8 @@ namespace LagWatch
         private void Select(long uid)
         {
             _selected = uid;
-            if (!_mods.ContainsKey(uid))
+            string mods;
+            if (!_mods.TryGetValue(uid, out mods) || string.IsNullOrEmpty(mods))
             {
                 LagWatch.LagWatchRpc.SendDetailRequest(uid);
             }

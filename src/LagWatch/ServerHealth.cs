@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using BepInEx;
@@ -115,12 +116,12 @@ internal class ServerHealth : MonoBehaviour
         var sb = new StringBuilder(2048);
         float avg = _frames > 0 ? _sumDt / _frames * 1000f : 0f;
 
-        sb.Append("{\"t\":\"").Append(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")).Append('"');
+        sb.Append("{\"t\":\"").Append(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)).Append('"');
         sb.Append(",\"uptimeMin\":").Append(((Time.realtimeSinceStartup - _startedAt) / 60f).ToString("F0"));
         sb.Append(",\"peers\":").Append(PeerSampler.Stats.Count);
 
         sb.Append(",\"frame\":{\"count\":").Append(_frames)
-          .Append(",\"avgMs\":").Append(avg.ToString("F1"))
+          .Append(",\"avgMs\":").Append(avg.ToString("F1", CultureInfo.InvariantCulture))
           .Append(",\"maxMs\":").Append((_maxDt * 1000f).ToString("F0"))
           .Append(",\"hitches\":").Append(_hitches).Append('}');
 
@@ -181,7 +182,7 @@ internal class ServerHealth : MonoBehaviour
         Directory.CreateDirectory(Dir);
         CleanupOldFiles();
 
-        string path = Path.Combine(Dir, "diag-" + DateTime.Now.ToString("yyyy-MM-dd") + ".jsonl");
+        string path = Path.Combine(Dir, "diag-" + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".jsonl");
         long limit = (long)(Plugin.DiagMaxFileMB.Value * 1048576f);
         if (File.Exists(path) && new FileInfo(path).Length > limit)
         {

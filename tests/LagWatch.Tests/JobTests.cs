@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -126,6 +127,8 @@ namespace LagWatch.Tests
             using var ann = GameProcess.Client(port, "Ann");
             using var bob = GameProcess.Client(port, "Bob");
             string row = ann.OpenPanelAt("Bob");
+            ann.Send("click " + row); // before Bob's first report: the server has no mod list yet
+            ann.Screen("Detail \\S+ Bob - .* \\| Mods: not reported");
             ann.Screen(row + "/Mods \\S+ 1\\b");
             ann.Send("click " + row);
             ann.Screen("Detail \\S+ Bob - OK \\| Ping avg .* \\| Mods: Lag Watch 0\\.3\\.22 \\| Item origin: no other-world items  /  unverified 0");
@@ -310,6 +313,7 @@ namespace LagWatch.Tests
             File.WriteAllText(old, "{}\n");
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-30));
             Plugin.DiagEnabled.Value = true;
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 Lab.Frames(1);
@@ -319,16 +323,18 @@ namespace LagWatch.Tests
                 Plugin.Log.LogWarning("a warning is not counted");
                 var health = Chainloader.ManagerObject.GetComponent<ServerHealth>();
                 typeof(ServerHealth).GetField("_nextReport", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(health, 0f); // the interval is over
+                CultureInfo.CurrentCulture = new CultureInfo("sv-SE"); // a decimal comma
                 Lab.Frames(1);
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 Plugin.DiagEnabled.Value = false;
                 Lab.Frames(1);
             }
             string line = File.ReadAllLines(Path.Combine(dir, "diag-" + DateTime.Now.ToString("yyyy-MM-dd") + ".jsonl")).Last();
             Assert.StartsWith("{\"t\":\"", line);
-            Assert.Matches(",\"frame\":{\"count\":\\d+,", line);
+            Assert.Matches(",\"frame\":{\"count\":\\d+,\"avgMs\":\\d+\\.\\d,", line);
             Assert.Contains(",\"net\":{\"outKBs\":0,\"inKBs\":0,\"queueKB\":0,\"limitKBs\":1024,\"usePct\":0}", line);
             Assert.Contains(",\"errors\":{\"total\":2,\"dropped\":0,\"top\":[{\"n\":2,\"total\":2,\"lvl\":\"Error\",\"src\":\"Unity Log\",\"msg\":\"Missing prefab # near #\"}]}", line);
             Assert.False(File.Exists(old));
