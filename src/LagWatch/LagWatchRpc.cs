@@ -125,7 +125,7 @@ internal static class LagWatchRpc
     internal static ZPackage NewPackage()
     {
         var p = new ZPackage();
-        p.Write("4");
+        p.Write(Plugin.Protocol);
         return p;
     }
 
@@ -183,11 +183,11 @@ internal static class LagWatchRpc
     internal static bool VersionOk(ZPackage p)
     {
         var v = p.ReadString();
-        if (v == "4") return true;
+        if (v == Plugin.Protocol) return true;
         if (!_versionWarned)
         {
             _versionWarned = true;
-            Plugin.Log.LogWarning($"[LagWatch] protocol mismatch (peer={v}, local=4); ignoring messages. Update LagWatch on both server and client.");
+            Plugin.Log.LogWarning($"[LagWatch] protocol mismatch (peer={v}, local={Plugin.Protocol}); ignoring messages. Update LagWatch on both server and client.");
         }
         return false;
     }
