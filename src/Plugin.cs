@@ -179,10 +179,10 @@ namespace LagWatch
             string mods = "";
             if (_reportCount % ModsEveryNReports == 0) mods = GetMods();
             _reportCount++;
-            int fOwned, fCur;
+            int foreign, unverified;
             string names;
-            bool fKnown = ItemOrigin.Scan(out fOwned, out fCur, out names);
-            LagWatchRpc.SendReport(avg, min, _modCount, mods, fKnown, fOwned, fCur, names);
+            bool itemsChecked = ItemOrigin.Scan(out foreign, out unverified, out names);
+            LagWatchRpc.SendReport(avg, min, _modCount, mods, itemsChecked, foreign, unverified, names);
             ResetWindow();
         }
 
