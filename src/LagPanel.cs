@@ -343,12 +343,7 @@ namespace LagWatch
                 return "0ms (" + LagWatch.Strings.Get("srvHost") + ")";
             }
 
-            float localQuality;
-            float remoteQuality;
-            int ping;
-            float outBytesSec;
-            float inBytesSec;
-            ZNet.instance.GetNetStats(out localQuality, out remoteQuality, out ping, out outBytesSec, out inBytesSec);
+            ZNet.instance.GetNetStats(out _, out _, out int ping, out _, out _);
             return ping.ToString() + "ms";
         }
 

@@ -191,7 +191,7 @@ namespace LagWatch
         string GetMods()
         {
             if (_modsCache != null) return _modsCache;
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             foreach (var p in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
                 list.Add(p.Metadata.Name + " " + p.Metadata.Version);
             list.Sort();

@@ -52,9 +52,9 @@ internal static class AdminGate
     private static void OnSync(long sender, bool isAdmin) => _serverSaysAdmin = isAdmin;
 }
 
-[HarmonyLib.HarmonyPatch(typeof(Player), "OnSpawned")]
+[HarmonyPatch(typeof(Player), "OnSpawned")]
 internal static class Player_OnSpawned_AdminGatePatch
 {
-    [HarmonyLib.HarmonyPostfix]
+    [HarmonyPostfix]
     private static void Postfix(Player __instance) { if (__instance == Player.m_localPlayer) AdminGate.Request(); }
 }

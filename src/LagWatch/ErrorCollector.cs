@@ -11,7 +11,7 @@ namespace LagWatch;
 /// one second are dropped (only counted), and a bounded number of distinct error
 /// strings are kept; the rest roll into one overflow row so memory stays bounded.
 /// </summary>
-internal class ErrorCollector : BepInEx.Logging.ILogListener
+internal class ErrorCollector : ILogListener
 {
     internal class Entry
     {

@@ -80,7 +80,7 @@ namespace LagWatch
                 float outBps = 0f, inBps = 0f;
                 try
                 {
-                    peer.m_socket.GetConnectionQuality(out float locPingLoss, out float remotePingLoss, out rtt, out outBps, out inBps);
+                    peer.m_socket.GetConnectionQuality(out _, out _, out rtt, out outBps, out inBps);
                     queue = peer.m_socket.GetSendQueueSize();
                 }
                 catch (Exception e)
@@ -138,9 +138,7 @@ namespace LagWatch
         private static void Record(long uid, string name, int ping, float outBps, float inBps, int queue,
             float now, HashSet<long> seen, bool isHost)
         {
-            bool first;
-            PeerStat s;
-            first = !Stats.TryGetValue(uid, out s);
+            bool first = !Stats.TryGetValue(uid, out PeerStat s);
             if (first)
             {
                 s = new PeerStat { Uid = uid };

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace LagWatch;
 
 // Two languages only: Korean and everything else as English.
@@ -19,7 +21,7 @@ internal static class Strings
 
     internal static string Fmt(string key, params object[] args) => string.Format(Get(key), args);
 
-    private static readonly System.Collections.Generic.Dictionary<string, string[]> T = new System.Collections.Generic.Dictionary<string, string[]>
+    private static readonly Dictionary<string, string[]> T = new Dictionary<string, string[]>
     {
         ["title"]      = new[] { "서버 랙 모니터", "Server Lag Monitor" },
         ["colPlayer"]  = new[] { "접속자", "Player" },
