@@ -5,7 +5,7 @@ using HarmonyLib;
 namespace LagWatch;
 
 /// <summary>Compression of large ZRpc packages between peers that both have the mod.
-/// <para>Wire format: the whole package is replaced by [int32 marker][int32 rawLen][ZLib bytes of the
+/// <para>Wire format: the whole package is replaced by [int32 marker][int32 rawLen][gzip bytes of the
 /// original package].</para>
 /// <para>Handshake: on a new connection each side registers the caps RPC and, when compression is enabled,
 /// announces its caps version; a peer is packed toward only after it announced a matching version.

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace LagWatch;
 
 /// <summary>
-/// Dedicated-server background monitor, enabled only with Diag.Enabled in server
+/// Dedicated-server background monitor, enabled only with Diagnostics.Enabled in server
 /// config. Every interval it appends ONE JSON line to
 /// BepInEx/LagWatch/diag-yyyy-MM-dd.jsonl, keyed by real time.
 ///
@@ -43,7 +43,7 @@ internal class ServerHealth : MonoBehaviour
 
     private void Update()
     {
-        // Re-checked every frame so flipping Diag.Enabled or reconnecting takes
+        // Re-checked every frame so flipping Diagnostics.Enabled or reconnecting takes
         // effect without a restart.
         bool want = Plugin.DiagEnabled.Value && ZNet.instance != null && ZNet.instance.IsServer();
         if (want != Active)
