@@ -186,10 +186,10 @@ namespace LagWatch
             string key;
             switch (code)
             {
-                case 0:
+                case LagWatch.LagWatchRpc.WarnSent:
                     key = "btnSent";
                     break;
-                case 1:
+                case LagWatch.LagWatchRpc.WarnCooldown:
                     key = "btnCooldown";
                     break;
                 default:
@@ -198,7 +198,7 @@ namespace LagWatch
             }
 
             row.SendLabel.text = LagWatch.Strings.Get(key);
-            LagWatch.UiKit.SetButtonStyle(row.SendBtn, code == 0 ? LagWatch.UiKit.BtnStyle.Success : LagWatch.UiKit.BtnStyle.Neutral);
+            LagWatch.UiKit.SetButtonStyle(row.SendBtn, code == LagWatch.LagWatchRpc.WarnSent ? LagWatch.UiKit.BtnStyle.Success : LagWatch.UiKit.BtnStyle.Neutral);
             row.PendingSince = 0f;
             row.LabelResetAt = UnityEngine.Time.unscaledTime + AckLabelSec;
         }
@@ -645,13 +645,13 @@ namespace LagWatch
             string message;
             switch (code)
             {
-                case 0:
+                case LagWatch.ServerMaintenance.ClearOk:
                     message = LagWatch.Strings.Fmt("clearDone", new object[] { items, monsters, debris });
                     break;
-                case 1:
+                case LagWatch.ServerMaintenance.ClearExpired:
                     message = LagWatch.Strings.Get("clearExpired");
                     break;
-                case 3:
+                case LagWatch.ServerMaintenance.ClearDisabled:
                     message = LagWatch.Strings.Get("clearDisabled");
                     break;
                 default:
@@ -669,7 +669,7 @@ namespace LagWatch
                 return;
             }
 
-            string message = code == 0
+            string message = code == LagWatch.ServerMaintenance.ClearOk
                 ? LagWatch.Strings.Fmt("memDone", new object[] { wsBefore.ToString("F0"), wsAfter.ToString("F0"), heapBefore.ToString("F0"), heapAfter.ToString("F0"), seconds.ToString("F1") })
                 : LagWatch.Strings.Get("clearBusy");
             ShowDialog(message, null);

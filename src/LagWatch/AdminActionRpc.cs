@@ -69,7 +69,7 @@ internal static class AdminActionRpc
             var token = p.ReadString();
             if (!AdminGate.IsAdmin(sender)) return;
             int code = ServerMaintenance.Instance.TryRun(sender, token, out var counts);
-            if (code != 0)
+            if (code != ServerMaintenance.ClearOk)
             {
                 SendClearResult(sender, code, 0, 0, 0);
                 return;
@@ -90,7 +90,7 @@ internal static class AdminActionRpc
         {
             if (!LagWatchRpc.VersionOk(p) || !AdminGate.IsAdmin(sender)) return;
             int code = ServerMaintenance.Instance.TryCleanMemory(sender);
-            if (code != 0) SendMemResult(sender, code, 0f, 0f, 0f, 0f, 0f);
+            if (code != ServerMaintenance.ClearOk) SendMemResult(sender, code, 0f, 0f, 0f, 0f, 0f);
         }
         catch (Exception ex) { Plugin.Log.LogWarning($"[LagWatch] memory cleanup failed (ignored): {ex.Message}"); }
     }
