@@ -11,14 +11,14 @@ using Xunit;
 
 namespace LagWatch.Tests
 {
-    /// <summary>One test per job of the plugin, in the order of the job list.</summary>
-    public class JobTests
+    /// <summary>One test per feature of the plugin, each run as its users run it.</summary>
+    public class FeatureTests
     {
         private static int PatchedByPlugin() =>
             Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.PluginGuid));
 
         [Fact]
-        public void Job01_Load_WritesEverySettingClampedAndPatchesUntilDestroyed()
+        public void Load_WritesEverySettingClampedAndPatchesUntilDestroyed()
         {
             Lab.Ensure();
             string cfg = File.ReadAllText(Lab.ConfigPath);
@@ -41,7 +41,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job02_ClientReport_ReachesTheServerAndShowsInThePanel()
+        public void ClientReport_ReachesTheServerAndShowsInThePanel()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -53,7 +53,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job03_PeerSampling_LevelsLogsHostRowAndRpcFallback()
+        public void PeerSampling_LevelsLogsHostRowAndRpcFallback()
         {
             int port = GameProcess.FreePort();
             using var host = new GameProcess("[Server]\nSampleIntervalSec = 1\nZdoScanIntervalSec = 10\nLogSamples = true\n\n[Thresholds]\nOwnedObjectsWarn = 3\n\n[Client]\nReportIntervalSec = 2\n",
@@ -69,7 +69,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job04_OwnershipScan_CountsPerOwnerAndPrefabInSteps()
+        public void OwnershipScan_CountsPerOwnerAndPrefabInSteps()
         {
             Lab.Ensure();
             var world = ZDOMan.instance = new ZDOMan();
@@ -101,7 +101,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job05_Panel_SortsRowsColoursCellsInKoreanAndClosesOnEscape()
+        public void Panel_SortsRowsColoursCellsInKoreanAndClosesOnEscape()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 3\n");
@@ -120,7 +120,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job06_Detail_ShowsTheSelectedPlayersModsAndItemOrigin()
+        public void Detail_ShowsTheSelectedPlayersModsAndItemOrigin()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -135,7 +135,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job07_SendNotice_NoModThenSentThenWait()
+        public void SendNotice_NoModThenSentThenWait()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 3\n");
@@ -156,7 +156,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job08_AutoWarn_ToggleIsSavedAndRedPlayersGetTheNotice()
+        public void AutoWarn_ToggleIsSavedAndRedPlayersGetTheNotice()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port, "[Thresholds]\nOwnedObjectsWarn = 2\nOwnedObjectsBad = 4\n");
@@ -172,7 +172,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job09_ServerBar_ShowsEveryFigureWithItsLevel()
+        public void ServerBar_ShowsEveryFigureWithItsLevel()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -191,7 +191,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job10_ServerClear_PreviewConfirmDeleteNoticeAndCooldown()
+        public void ServerClear_PreviewConfirmDeleteNoticeAndCooldown()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -222,7 +222,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job11_MemoryCleanup_ConfirmResultAndCooldown()
+        public void MemoryCleanup_ConfirmResultAndCooldown()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -240,7 +240,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job12_SendLimit_RaisesTheBudgetPerCallAndZeroKeepsTheGames()
+        public void SendLimit_RaisesTheBudgetPerCallAndZeroKeepsTheGames()
         {
             Lab.Ensure();
             var world = ZDOMan.instance = new ZDOMan();
@@ -263,7 +263,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job13_Compression_PacksBetweenCapablePeersOnlyAndRefusesABadSize()
+        public void Compression_PacksBetweenCapablePeersOnlyAndRefusesABadSize()
         {
             Lab.Ensure();
             Plugin.CompressionEnabled.Value = true;
@@ -304,7 +304,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job14_Diagnostics_WritesAJsonLineWithMaskedErrorsAndDeletesOldFiles()
+        public void Diagnostics_WritesAJsonLineWithMaskedErrorsAndDeletesOldFiles()
         {
             Lab.Ensure();
             string dir = Path.Combine(Lab.Root, "BepInEx", "LagWatch");
@@ -342,7 +342,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job15_ItemOrigin_MarksItemsAndTheNextServerSeesForeignOnes()
+        public void ItemOrigin_MarksItemsAndTheNextServerSeesForeignOnes()
         {
             int portA = GameProcess.FreePort();
             using var serverA = GameProcess.Server(portA, world: "Meadows");
@@ -368,7 +368,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job16_AdminGate_TheServersAdminListDecides()
+        public void AdminGate_TheServersAdminListDecides()
         {
             int port = GameProcess.FreePort();
             using var server = GameProcess.Server(port);
@@ -380,7 +380,7 @@ namespace LagWatch.Tests
         }
 
         [Fact]
-        public void Job17_Protocol_AnotherVersionIsIgnoredWithOneWarning()
+        public void Protocol_AnotherVersionIsIgnoredWithOneWarning()
         {
             Lab.Ensure();
             long me = ZNet.instance.GetUID();
