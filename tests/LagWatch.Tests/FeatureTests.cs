@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LagWatch.Tests
 {
-    /// <summary>One test per feature of the plugin, each run as its users run it.</summary>
+    /// <summary>One test per feature of the plugin.</summary>
     public class FeatureTests
     {
         private static int PatchedByPlugin() =>
