@@ -75,6 +75,7 @@ namespace LagWatch
         {
             if (ZNet.instance == null || ZNet.instance.IsDedicated())
             {
+                Close();
                 return;
             }
 

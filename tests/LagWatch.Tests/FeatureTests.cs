@@ -117,6 +117,11 @@ namespace LagWatch.Tests
 
             ann.Send("key Escape");
             Assert.DoesNotContain("랙 모니터", ann.Screen("^(?![\\s\\S]*랙 모니터)"));
+
+            ann.Send("key F10");
+            ann.Screen("랙 모니터");
+            ann.Send("disconnect"); // the world unloads while the panel is open: it closes with it
+            Assert.DoesNotContain("랙 모니터", ann.Screen("^(?![\\s\\S]*랙 모니터)"));
         }
 
         [Fact]
